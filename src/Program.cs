@@ -54,7 +54,7 @@ namespace netshprop
             public string szCSDVersion;
         }
 
-        [DllImport("kernel32.Dll")]
+        [DllImport("kernel32.Dll", CharSet = CharSet.Unicode)]
         public static extern short GetVersionEx(ref OSVERSIONINFO o);
 
         private static List<IntPtr> GetOpenProcessWindowHandles()

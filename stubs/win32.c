@@ -77,7 +77,7 @@ int LoadStringW(void *hInstance, unsigned uID, WCHAR *lpBuffer, int nBufferMax)
     return n;
 }
 
-int GetVersionEx(int32_t *o)
+int GetVersionExW(int32_t *o)
 {
     if (o[0] != OSVERSIONINFO_SIZE)
         return 0;

@@ -57,7 +57,7 @@ namespace netshprop
         [DllImport("kernel32.Dll", CharSet = CharSet.Unicode)]
         public static extern short GetVersionEx(ref OSVERSIONINFO o);
 
-        private static List<IntPtr> GetOpenProcessWindowHandles()
+        private static List<IntPtr> GetTopLevelWindowHandles()
         {
             List<IntPtr> windows = new List<IntPtr>();
             // EnumWindows lists every top-level window on the desktop, not only this process's
@@ -138,7 +138,7 @@ namespace netshprop
                 }
                 
                 // Get a list of window handles before we invoke SHObjectProperties
-                List<IntPtr> before = GetOpenProcessWindowHandles();
+                List<IntPtr> before = GetTopLevelWindowHandles();
 
                 // SHObjectProperties returns once the dialog is requested, not when it closes, so
                 // the window polling below is what keeps the process alive while the dialog is
@@ -154,7 +154,7 @@ namespace netshprop
                 Thread.Sleep(2000);
 
                 // Get another the list of handles after invocation
-                List<IntPtr> after = GetOpenProcessWindowHandles();
+                List<IntPtr> after = GetTopLevelWindowHandles();
 
                 // Spicy hack to isolate the window handle of the newly opened property sheet
                 List<IntPtr> newHandles = new List<IntPtr>();
@@ -183,7 +183,7 @@ namespace netshprop
                     // We retrieve all the current window handles and assume that once the
                     // dialog is closed one of the newHandles will be missing.
                     // Until then we keep looping.
-                    List<IntPtr> nowHandles = GetOpenProcessWindowHandles();
+                    List<IntPtr> nowHandles = GetTopLevelWindowHandles();
                     foreach(var curHandle in newHandles)
                     {
                         if(!nowHandles.Contains(curHandle))

@@ -66,7 +66,7 @@ namespace netshprop
                 {
                     windows.Add(hwnd);
                     return true;
-                }, new IntPtr(0));
+                }, IntPtr.Zero);
             return windows;
         }
 

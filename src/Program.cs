@@ -172,11 +172,11 @@ namespace netshprop
                 }
 
                 // Let's ensure that we actually found an additional window handle
-                bool running = (newHandles.Count != 0) ? false : true;
+                bool dialogClosed = newHandles.Count == 0;
                 // Loop ends once any one window that appeared after the call is gone. If no new
-                // window was found, running starts true and the process exits at once without
+                // window was found, dialogClosed starts true and the process exits at once without
                 // waiting.
-                while(!running)
+                while(!dialogClosed)
                 {
                     // The dialog is meant for someone to click Apply/Cancel/Share/Ok in it,
                     // and it must be visible in order for us to retrieve window handles.
@@ -189,7 +189,7 @@ namespace netshprop
                         if(!nowHandles.Contains(curHandle))
                         {
                             // Stop "sleep"ing
-                            running = true;
+                            dialogClosed = true;
                             break;
                         }
                     }
